@@ -33,8 +33,8 @@ public sealed partial class MainWindow : Window, IDisposable
 {
     private const string Version = "4.5.13";
     private const string AppStartupTaskName = "Talnovia Application";
-    private const string MetricsEndpoint = "http://127.0.0.1:19090/connections";
-    private const string MetricsSecret = "YOUR_METRICS_SECRET";
+    internal const string MetricsEndpoint = "http://127.0.0.1:19090/connections";
+    internal const string MetricsSecret = "YOUR_METRICS_SECRET";
     private static SolidColorBrush Purple = Brush("#A783FF");
     private static SolidColorBrush PurpleHover = Brush("#B496FF");
     private static SolidColorBrush PurpleSoft = Brush("#2A2041");

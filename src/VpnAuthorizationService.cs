@@ -2,6 +2,7 @@ using System.Net;
 using System.Net.Http;
 using System.Text.Json.Nodes;
 using System.Security.Cryptography;
+using System.Text;
 using System.Text.RegularExpressions;
 
 namespace AutoZapret.App;
@@ -13,14 +14,7 @@ internal sealed partial class VpnAuthorizationService : IDisposable
 
     public VpnAuthorizationService()
     {
-        // Requests ignore the system proxy settings and go out directly; each attempt is limited
-        // to 25 seconds.
-        _client = new HttpClient(new HttpClientHandler { UseProxy = false })
-        {
-            Timeout = TimeSpan.FromSeconds(25)
-        };
-        _client.DefaultRequestHeaders.UserAgent.ParseAdd("TalnoviaVPN/4.5.13");
-        _client.DefaultRequestHeaders.UserAgent.ParseAdd("Windows");
+        _client = TalnoviaHttpFallback.CreateClient();
     }
 
     public string? SavedKey => CredentialStore.Read();
@@ -160,13 +154,14 @@ internal sealed partial class VpnAuthorizationService : IDisposable
     }
 
     /// <summary>
-    /// Pairs without '=' are ignored. A key repeated in any letter case makes ToDictionary throw.
+    /// Pairs without '=' are ignored. A key repeated in any letter case keeps its first value.
     /// </summary>
     private static Dictionary<string, string> ParseQuery(string query)
         => query.TrimStart('?')
             .Split('&', StringSplitOptions.RemoveEmptyEntries)
             .Select(item => item.Split('=', 2))
             .Where(parts => parts.Length == 2)
+            .DistinctBy(parts => Uri.UnescapeDataString(parts[0]), StringComparer.OrdinalIgnoreCase)
             .ToDictionary(parts => Uri.UnescapeDataString(parts[0]), parts => Uri.UnescapeDataString(parts[1]), StringComparer.OrdinalIgnoreCase);
 
     /// <summary>
@@ -177,8 +172,8 @@ internal sealed partial class VpnAuthorizationService : IDisposable
             ? Path.Combine(AppContext.BaseDirectory, ".runtime")
             : AppContext.BaseDirectory;
 
-    private static string VpnConfigPath => Path.Combine(RuntimePath, "vpn", "client-config.json");
-    private static string RoutingConfigPath => Path.Combine(RuntimePath, "vpn", "sing-box.json");
+    internal static string VpnConfigPath => Path.Combine(RuntimePath, "vpn", "client-config.json");
+    internal static string RoutingConfigPath => Path.Combine(RuntimePath, "vpn", "sing-box.json");
 
     /// <summary>
     /// The template must already contain these nodes; if one is missing this throws, and
@@ -214,7 +209,7 @@ internal sealed partial class VpnAuthorizationService : IDisposable
     /// The file is replaced only after the full text has been written, so readers never see a
     /// partial file.
     /// </summary>
-    private static void WriteJsonAtomically(string path, JsonObject root)
+    internal static void WriteJsonAtomically(string path, JsonObject root)
     {
         var temporaryPath = path + ".tmp";
         File.WriteAllText(temporaryPath, root.ToJsonString(new() { WriteIndented = true }));
@@ -235,3 +230,46 @@ internal sealed record VlessProfile(
     string Path);
 
 internal sealed class AuthorizationRejectedException(string message) : Exception(message);
+
+/// <summary>
+/// The saved access key, the one thing AccountProfileStore never holds. It is kept encrypted for
+/// the current Windows user (DPAPI) beside account.json, and saved the same way.
+/// </summary>
+internal static class CredentialStore
+{
+    private static readonly string FilePath = Path.Combine(
+        Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
+        "Talnovia",
+        "credential.bin");
+
+    public static string? Read()
+    {
+        // A missing file, or one that cannot be read or decrypted for this user, is the same as
+        // having no saved key.
+        try
+        {
+            return File.Exists(FilePath)
+                ? Encoding.UTF8.GetString(ProtectedData.Unprotect(File.ReadAllBytes(FilePath), null, DataProtectionScope.CurrentUser))
+                : null;
+        }
+        catch
+        {
+            return null;
+        }
+    }
+
+    public static void Write(string key)
+    {
+        var encrypted = ProtectedData.Protect(Encoding.UTF8.GetBytes(key), null, DataProtectionScope.CurrentUser);
+        Directory.CreateDirectory(Path.GetDirectoryName(FilePath)!);
+        string tempPath = FilePath + ".tmp";
+        File.WriteAllBytes(tempPath, encrypted);
+        File.Move(tempPath, FilePath, true);
+    }
+
+    public static void Delete()
+    {
+        if (File.Exists(FilePath))
+            File.Delete(FilePath);
+    }
+}

@@ -64,7 +64,6 @@ internal static class VpnRoutingService
     {
         var items = rules
             .Where(rule => !string.IsNullOrWhiteSpace(rule.Path))
-            .Select(rule => rule with { Path = rule.Path.Trim() })
             .DistinctBy(rule => (rule.Kind, rule.Path.ToUpperInvariant()))
             .Select(rule => (JsonNode)new JsonObject { ["kind"] = rule.Kind.ToString().ToLowerInvariant(), ["path"] = rule.Path });
         var array = new JsonArray([.. items]);
@@ -91,8 +90,7 @@ internal static class VpnRoutingService
                 ["tag"] = "tun-in",
                 ["interface_name"] = "Talnovia",
                 ["address"] = new JsonArray("172.19.0.1/30"),
-                ["auto_route"] = true,
-                ["strict_route"] = true
+                ["auto_route"] = true
             });
         }
         if (includeProxy)
@@ -124,7 +122,6 @@ internal static class VpnRoutingService
         var metrics = new Uri(MainWindow.MetricsEndpoint);
         var root = new JsonObject
         {
-            ["log"] = new JsonObject { ["level"] = "warn" },
             ["inbounds"] = inbounds,
             ["outbounds"] = new JsonArray(proxy, new JsonObject { ["type"] = "direct", ["tag"] = "direct" }),
             ["route"] = new JsonObject

@@ -33,6 +33,5 @@ public abstract class TestRuntime : IDisposable
             if (_snapshot[index] is { } bytes) File.WriteAllBytes(Files[index], bytes);
             else File.Delete(Files[index]);
         }
-        GC.SuppressFinalize(this);
     }
 }

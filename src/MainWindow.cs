@@ -277,6 +277,7 @@ public sealed partial class MainWindow : Window, IDisposable
         try
         {
             VpnRoutingService.SaveConnectionMode(mode);
+            if (reconnect) VpnRoutingService.GenerateRuntimeConfiguration(true);
             _connectionMode = mode;
             UpdateModeButtons();
             if (mode == VpnConnectionMode.Proxy && _activePage == RoutesPage)
@@ -794,7 +795,10 @@ public sealed partial class MainWindow : Window, IDisposable
             VpnRoutingService.SaveRules(_rules);
             ReloadRules();
             if (_connected && _connectionMode == VpnConnectionMode.Tun)
+            {
+                VpnRoutingService.GenerateRuntimeConfiguration(true);
                 ScheduleTunRoutingRestart();
+            }
         }
         catch (Exception caught) { ShowError(caught.Message); }
     }

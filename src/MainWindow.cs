@@ -273,7 +273,11 @@ public sealed partial class MainWindow : Window, IDisposable
     {
         if (_operationRunning || _connectionMode == mode) return;
         bool reconnect = _connected;
-        if (reconnect && !await RunActionAsync("Disconnect")) return;
+        if (reconnect && !await RunActionAsync("Disconnect"))
+        {
+            UpdateModeButtons();
+            return;
+        }
         try
         {
             VpnRoutingService.SaveConnectionMode(mode);
@@ -399,6 +403,8 @@ public sealed partial class MainWindow : Window, IDisposable
         };
         if (showProgress) SetBusy(true, busyText);
         else _statusRefreshRunning = true;
+        // A poll that overlaps a Connect, Install or Disconnect reports the state from before it.
+        var changeAtStart = _lastConnectionChangeUtc;
         var output = new StringBuilder();
         Process? process = null;
         try
@@ -471,7 +477,7 @@ public sealed partial class MainWindow : Window, IDisposable
             }
             if (action == "Disconnect") _connected = false;
             if (action is "Connect" or "Install" or "Disconnect") _lastConnectionChangeUtc = DateTimeOffset.UtcNow;
-            if (action == "Status") ParseStatus(text);
+            if (action == "Status" && _lastConnectionChangeUtc == changeAtStart) ParseStatus(text);
             UpdateConnectionUi();
             if (notify && action == "Connect") ShowNotification("Защита включена", _connectionMode == VpnConnectionMode.Tun ? "TUN подключён и маршруты применены." : "Системный прокси подключён.");
             else if (notify && action == "Disconnect") ShowNotification("Защита выключена", "Соединение снова работает напрямую.", tray: false);
@@ -728,7 +734,9 @@ public sealed partial class MainWindow : Window, IDisposable
             if (!_connected || DateTimeOffset.UtcNow - _lastConnectionChangeUtc < TimeSpan.FromSeconds(12)) return;
             while (_operationRunning) await Task.Delay(150, cancellationToken);
             if (!await RunActionAsync("Disconnect", notify: false)) return;
-            cancellationToken.ThrowIfCancellationRequested();
+            // Only closing the app stops Connect here. A newer change that cancelled this recovery
+            // during Disconnect would otherwise find the app disconnected and leave protection off.
+            if (_lifetime.IsCancellationRequested) return;
             if (await RunActionAsync("Connect", allowSetupRetry: true, notify: false))
                 ShowNotification("Сеть изменилась", "TalnoVia автоматически восстановил защиту.");
         }
@@ -827,7 +835,9 @@ public sealed partial class MainWindow : Window, IDisposable
             // switched to Proxy while the delay ran.
             if (!_connected || _connectionMode != VpnConnectionMode.Tun) return;
             if (!await RunActionAsync("Disconnect", notify: false)) return;
-            cancellationToken.ThrowIfCancellationRequested();
+            // Only closing the app stops Connect here. A newer edit that cancelled this restart
+            // during Disconnect waits for it and would otherwise find the app disconnected.
+            if (_lifetime.IsCancellationRequested) return;
             if (await RunActionAsync("Connect", allowSetupRetry: true, notify: false))
                 ShowNotification("Маршрутизация обновлена", _rules.Count == 0 ? "TUN перезапущен: защищён весь трафик." : "TUN перезапущен с новыми правилами.");
         }
@@ -1006,7 +1016,7 @@ public sealed partial class MainWindow : Window, IDisposable
 
     private async Task CheckUpdatesAsync(bool silent = false)
     {
-        if (_updateRunning) return;
+        if (_updateRunning || !silent && _operationRunning) return;
         _updateRunning = true;
         if (!silent) SetBusy(true, "Проверяем обновления…");
         if (!silent) SetUpdateButtonState("Проверяем…");

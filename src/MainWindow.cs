@@ -31,7 +31,7 @@ namespace AutoZapret.App;
 
 public sealed partial class MainWindow : Window, IDisposable
 {
-    private const string Version = "4.5.13";
+    internal const string Version = "4.5.13";
     private const string AppStartupTaskName = "Talnovia Application";
     internal const string MetricsEndpoint = "http://127.0.0.1:19090/connections";
     internal const string MetricsSecret = "YOUR_METRICS_SECRET";
@@ -820,9 +820,8 @@ public sealed partial class MainWindow : Window, IDisposable
         _routeApplyCancellation?.Cancel();
         _routeApplyCancellation?.Dispose();
         _routeApplyCancellation = Threading.CancellationTokenSource.CreateLinkedTokenSource(_lifetime.Token);
-        var cancellationToken = _routeApplyCancellation.Token;
         OperationText.Text = "Применяем маршрутизацию…";
-        _ = ApplyTunRoutingChangesAsync(cancellationToken);
+        _ = ApplyTunRoutingChangesAsync(_routeApplyCancellation.Token);
     }
 
     private async Task ApplyTunRoutingChangesAsync(Threading.CancellationToken cancellationToken)
@@ -1314,7 +1313,7 @@ public sealed partial class MainWindow : Window, IDisposable
     private static string GetRuntimeScript()
     {
         // A .runtime folder next to the executable takes precedence over utils.
-        string? runtime = Directory.Exists(Path.Combine(AppContext.BaseDirectory, ".runtime"))
+        string runtime = Directory.Exists(Path.Combine(AppContext.BaseDirectory, ".runtime"))
             ? Path.Combine(AppContext.BaseDirectory, ".runtime")
             : Path.Combine(AppContext.BaseDirectory, "utils");
         return Path.Combine(runtime, "auto-zapret.ps1");
@@ -1366,15 +1365,14 @@ public sealed partial class MainWindow : Window, IDisposable
         string glyph = rule.Kind == VpnRouteKind.Folder
             ? "M2,5 H7 L9,7 H16 V15 H2 Z"
             : "M9,1 A8,8 0 1 0 9,17 A8,8 0 1 0 9,1 M1,9 H17 M9,1 C5,5 5,13 9,17 M9,1 C13,5 13,13 9,17";
-        var image2 = new DrawingImage(new GeometryDrawing(null, new Pen(Purple, 1.5), Geometry.Parse(glyph)));
-        image2.Freeze();
-        return image2;
+        var glyphImage = new DrawingImage(new GeometryDrawing(null, new Pen(Purple, 1.5), Geometry.Parse(glyph)));
+        glyphImage.Freeze();
+        return glyphImage;
     }
 
     private void ShowError(string message)
     {
-        string safeMessage = string.IsNullOrWhiteSpace(message) ? "Неизвестная ошибка." : message;
-        ErrorText.Text = safeMessage;
+        ErrorText.Text = string.IsNullOrWhiteSpace(message) ? "Неизвестная ошибка." : message;
         ErrorOverlay.Visibility = Visibility.Visible;
     }
     private void ErrorClose_Click(object sender, RoutedEventArgs eventArgs) => ErrorOverlay.Visibility = Visibility.Collapsed;

@@ -182,10 +182,10 @@ internal sealed partial class VpnAuthorizationService : IDisposable
     private void WriteVpnConfig(VlessProfile profile)
     {
         var root = ReadVpnConfig();
-        var user = GetVnext(root);
-        user["address"] = profile.Address;
-        user["port"] = profile.Port;
-        user["users"]![0]!["id"] = profile.UserId.ToString();
+        var server = GetVnext(root);
+        server["address"] = profile.Address;
+        server["port"] = profile.Port;
+        server["users"]![0]!["id"] = profile.UserId.ToString();
         var stream = root["outbounds"]![0]!["streamSettings"]!.AsObject();
         stream["network"] = "ws";
         stream["security"] = "tls";

@@ -22,7 +22,7 @@ internal static class TalnoviaHttpFallback
         {
             Timeout = TimeSpan.FromSeconds(25)
         };
-        client.DefaultRequestHeaders.UserAgent.ParseAdd("TalnoviaVPN/4.5.13");
+        client.DefaultRequestHeaders.UserAgent.ParseAdd("TalnoviaVPN/" + MainWindow.Version);
         client.DefaultRequestHeaders.UserAgent.ParseAdd("Windows");
         return client;
     }

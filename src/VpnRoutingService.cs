@@ -65,7 +65,7 @@ internal static class VpnRoutingService
         var items = rules
             .Where(rule => !string.IsNullOrWhiteSpace(rule.Path))
             .DistinctBy(rule => (rule.Kind, rule.Path.ToUpperInvariant()))
-            .Select(rule => (JsonNode)new JsonObject { ["kind"] = rule.Kind.ToString().ToLowerInvariant(), ["path"] = rule.Path });
+            .Select(rule => new JsonObject { ["kind"] = rule.Kind.ToString().ToLowerInvariant(), ["path"] = rule.Path });
         var array = new JsonArray([.. items]);
         AutoZapretConfig.Update(config => config["vpnRules"] = array);
     }
